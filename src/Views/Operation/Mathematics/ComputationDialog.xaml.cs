@@ -1,0 +1,16 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+using System.Windows.Controls;
+using IDS.ViewModel;
+using IDS.Views.Operation.SignalProcessing;
+using Albeno.Common;
+using Albeno.Common.Ui.Dialogs;
+
+namespace IDS.Views.Operation.Mathematics
+{
+    /// <summary>
+    /// One computation routine: four input sample arrays, a result array and an offset, over the
+    /// first length elements.
+    /// </summary>
+    public delegate void FormulaDelegate(long[] x, long[] y,long[] z,long[] t, double[] destinationArray, int length, double offset);
+}
