@@ -7,9 +7,9 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Markup;
-using Attocube;
-using Attocube.Common.Ui;
-using Attocube.Common.Ui.Views;
+using Albeno;
+using Albeno.Common.Ui;
+using Albeno.Common.Ui.Views;
 using IDS.ViewModel;
 using SciChart.Charting.Visuals;
 

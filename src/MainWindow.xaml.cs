@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Navigation;
-using Attocube.Common.Ui.Views;
+using Albeno.Common.Ui.Views;
 using IDS.Views.Alignment;
 using IDS.Views.Discovery;
 using IDS.Views.Operation;
@@ -59,8 +59,8 @@ namespace IDS
 
     private void Back_Click(object sender, RoutedEventArgs e)
     {
-      // Go back:
-      PageBase.NavigateBack();
+      // Go back, from any page past the first:
+      if (_currentPageIndex > 0) PageBase.NavigateBack();
     }
 
     private void Window_Closing(object sender, CancelEventArgs e)
@@ -96,6 +96,9 @@ namespace IDS
           break;
         case 3:
           ContentMessageDialog = (ContentMessageDialog) target;
+          break;
+        case 4:
+          ((Button) target).Click += Back_Click;
           break;
         default:
           _contentLoaded = true;

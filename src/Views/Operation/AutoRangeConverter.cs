@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Attocube.Common.Ui;
+using Albeno.Common.Ui;
 using SciChart.Charting.Visuals.Axes;
 
 namespace IDS.Views.Operation

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
-using Attocube.Common.Native;
-using Attocube.Net.Streaming;
+using Albeno.Common.Native;
+using Albeno.Net.Streaming;
 
 namespace IDS.Views.Operation
 {
@@ -35,8 +35,8 @@ namespace IDS.Views.Operation
 
     /// <summary>
     /// Halves capacity until it fits maxLodCapacity, then scales it back up, so capacity becomes an
-    /// exact power-of-two multiple of it. E.g. 5000000 and 1000000 give 4000000 and 1000000 at LOD
-    /// 2.
+    /// exact power-of-two multiple of it. E.g. 5000000 and 1000000 give 5000000 and 625000 at LOD
+    /// 3.
     /// </summary>
     public static void GetAdjustedCapacities(ref int capacity, ref int maxLodCapacity)
     {
@@ -69,7 +69,10 @@ namespace IDS.Views.Operation
       if (_currentLod == 0) return;
 
       // Downsample from Lod0 to lodX only if currently required:
-      _lodX.EnsureSpace((_queueCount + items) >> _currentLod & ~1);
+      var space = (_queueCount + items) >> _currentLod & ~1;
+      (LodBufferIndexOffsets.Start, LodBufferIndexOffsets.Count) = (_lodX.Start, _lodX.Count); // the offsets move with _lodX
+      LodBufferIndexOffsets.EnsureSpace(space);
+      _lodX.EnsureSpace(space);
       _lodX.Count +=
         StreamDecoder.Downsample(Lod0.Buffer, Lod0.Start + Lod0.Count - items, _lodX.Buffer, LodBufferIndexOffsets.Buffer, _lodX.Start + _lodX.Count, ref _queueCount, ref _queuedMin, ref _queuedMax, ref _queuedMinMaxOffset,
           2 << _currentLod, items);

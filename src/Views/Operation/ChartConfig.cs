@@ -1,5 +1,5 @@
 using IDS.Views.Operation.Mathematics;
-using Attocube.Common.Ui;
+using Albeno.Common.Ui;
 using SciChart.Data.Model;
 using System.Windows.Controls;
 using SciChart.Charting.ChartModifiers;

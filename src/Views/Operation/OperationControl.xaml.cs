@@ -109,7 +109,7 @@ namespace IDS.Views.Operation
             {
                 switch (e.PropertyName)
                 {
-                    case nameof(OperationViewModel.VisibleTimeRange):
+                    case nameof(AppViewModel.VisibleTimeRange):
                     {
                         var range = App.ViewModel.VisibleTimeRange;
                         // True when the range is narrower than the minimum width of 100 samples.
@@ -145,8 +145,8 @@ namespace IDS.Views.Operation
                         break;
                     }
 
-                    case nameof(OperationViewModel.SelectedTimeRange):
-                    case nameof(OperationViewModel.IsPaused):
+                    case nameof(AppViewModel.SelectedTimeRange):
+                    case nameof(AppViewModel.IsPaused):
                     {
                         UIThreadData.Update();
                         _isTimeDataDirty = true;
@@ -633,7 +633,7 @@ namespace IDS.Views.Operation
                 else
                 {
                     writer.WriteLine("Unit Freq;Hz");
-                    writer.WriteLine($"Unit Amplitude;{(chartConfig.FFTMode == FFTSupport.Mode.Displacement ? "nm" : "nm/sqrt(Hz)")}");
+                    writer.WriteLine($"Unit Amplitude;{(chartConfig.FFTMode == 0 ? "nm" : "nm/sqrt(Hz)")}");
                     writer.WriteLine();
 
                     if (series.Length != 0)

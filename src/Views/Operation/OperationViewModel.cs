@@ -3,17 +3,15 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using IDS.Views.Operation.Mathematics;
-using IDS.Views.Operation.ViewModels;
-using Attocube.Common.Ui;
+using Albeno.Common.Ui;
 using System.Windows.Media;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Attocube.Net.Rpc;
-using Attocube.Net.Streaming;
+using Albeno.Net.Rpc;
+using Albeno.Net.Streaming;
 using Microsoft.Win32;
-using SciChart.Charting.Model.ChartSeries;
 
 namespace IDS.Views.Operation
 {
@@ -150,15 +148,15 @@ namespace IDS.Views.Operation
                 {
                     // The cancelled delay throws here; the catch below swallows it and the loop
                     // test then ends polling.
-                    await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(1), ct);
 
                     // Index 0 is the Ampl channel, 1 Phase and 2 Bias, matching the table in the
                     // loop below.
                     var deviceErrors = new (int Quality, ChartSeries.DeviceError Error)[3];
                     for (int i = 0; i < deviceErrors.Length; i++)
                     {
-                        var quality = await _socket.GetSignalQualityAsync(i, ct).ConfigureAwait(false);
-                        var error = await _socket.GetAxisError(i, ct).ConfigureAwait(false);
+                        var quality = await _socket.GetSignalQualityAsync(i, ct);
+                        var error = await _socket.GetAxisError(i, ct);
 
                         // The error entry is null when the device reports neither an error nor a
                         // recommendation, so clean axes add nothing to a series' list.

@@ -2,9 +2,7 @@ using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using IDS.ViewModel;
-using IDS.Views.Operation.SignalProcessing;
 using Albeno.Common;
-using Albeno.Common.Ui.Dialogs;
 
 namespace IDS.Views.Operation.Mathematics
 {

@@ -153,6 +153,7 @@ namespace IDS.Views.Operation.Mathematics
 
 				AddMethod("rad", $"x*{GetMathIdentifier("PI")}/180");
 				AddMethod("deg", $"x*180/{GetMathIdentifier("PI")}");
+				AddMethod("acot", $"{GetMathIdentifier("PI")}/2-{GetMathIdentifier("Atan")}(x)");
 			}
 
 			sb.Append("public void ").Append(nameof(IFormulaExecutor.Execute)).AppendLine("(int functionIndex, long[] x, long[] y, long[] z, long[] t, double[] destinationArray, int length, double offset)");
@@ -259,7 +260,7 @@ namespace IDS.Views.Operation.Mathematics
 								sb.Append("1d/").Append(GetMathIdentifier(nameof(Math.Tan)));
 								break;
 							case "rad":
-								// rad and deg are the helper methods emitted at the top of the
+								// rad, deg and acot are the helper methods emitted at the top of the
 								// generated class.
 								sb.Append("rad");
 								break;
@@ -276,7 +277,7 @@ namespace IDS.Views.Operation.Mathematics
 								sb.Append(GetMathIdentifier(nameof(Math.Atan)));
 								break;
 							case "acot":
-								sb.Append("1d/").Append(GetMathIdentifier(nameof(Math.Atan)));
+								sb.Append("acot");
 								break;
 							case "deg":
 								sb.Append("deg");
