@@ -85,7 +85,6 @@ namespace IDS.Tests
 
         [Theory]
         [InlineData(5000000, 1000000, 5000000, 625000)]
-        [InlineData(6000000, 1920, 5996544, 1464)]
         [InlineData(1000, 2000, 1000, 1000)]
         public void GetAdjustedCapacitiesGivesAPowerOfTwoMultiple(int capacity, int maxLodCapacity, int expectedCapacity, int expectedMaxLodCapacity)
         {

@@ -87,6 +87,7 @@ namespace Albeno.Net.Rpc
 
         private async Task<JToken> InvokeAsync(string method, CancellationToken ct, params object[] args)
         {
+            ct.ThrowIfCancellationRequested();
             var request = new JObject { ["method"] = method, ["params"] = new JArray(args) };
             using (var content = new StringContent(request.ToString(Formatting.None), Encoding.UTF8, "application/json"))
             using (var response = await _http.PostAsync(_url, content, ct).ConfigureAwait(false))
