@@ -69,10 +69,9 @@ namespace IDS.Views.Operation
       if (_currentLod == 0) return;
 
       // Downsample from Lod0 to lodX only if currently required:
-      var space = (_queueCount + items) >> _currentLod & ~1;
       (LodBufferIndexOffsets.Start, LodBufferIndexOffsets.Count) = (_lodX.Start, _lodX.Count); // the offsets move with _lodX
-      LodBufferIndexOffsets.EnsureSpace(space);
-      _lodX.EnsureSpace(space);
+      LodBufferIndexOffsets.EnsureSpace((_queueCount + items) >> _currentLod & ~1);
+      _lodX.EnsureSpace((_queueCount + items) >> _currentLod & ~1);
       _lodX.Count +=
         StreamDecoder.Downsample(Lod0.Buffer, Lod0.Start + Lod0.Count - items, _lodX.Buffer, LodBufferIndexOffsets.Buffer, _lodX.Start + _lodX.Count, ref _queueCount, ref _queuedMin, ref _queuedMax, ref _queuedMinMaxOffset,
           2 << _currentLod, items);
