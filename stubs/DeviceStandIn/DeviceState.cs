@@ -29,7 +29,12 @@ namespace DeviceStandIn
         private int _initMode;
         private string _friendlyName = "Stand-in device";
 
-        public string SerialNumber { get; } = "SI000001";
+        public DeviceState(string serialNumber)
+        {
+            SerialNumber = serialNumber;
+        }
+
+        public string SerialNumber { get; }
 
         public string FriendlyName
         {

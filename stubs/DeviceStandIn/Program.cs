@@ -1,4 +1,4 @@
-// Device stand-in: console entry point; arguments [httpPort] [discoveryPort], runs until stopped (Ctrl+C).
+// Device stand-in: console entry point; arguments [httpPort] [discoveryPort] [address], runs until stopped (Ctrl+C).
 using System;
 using System.Threading;
 using Albeno.Net;
@@ -11,9 +11,10 @@ namespace DeviceStandIn
         {
             var httpPort = args.Length > 0 ? int.Parse(args[0]) : DefaultPorts.Http;
             var discoveryPort = args.Length > 1 ? int.Parse(args[1]) : DefaultPorts.Discovery;
-            var device = new StandInDevice(httpPort, discoveryPort);
+            var address = args.Length > 2 ? args[2] : "127.0.0.1";
+            var device = new StandInDevice(httpPort, discoveryPort, address);
             device.Start();
-            Console.WriteLine($"Discovery: udp 127.0.0.1:{device.DiscoveryPort}");
+            Console.WriteLine($"Discovery: udp {address}:{device.DiscoveryPort}");
             Console.WriteLine($"Control:   {device.JsonControlUrl}");
             Console.WriteLine($"Stream:    {device.StreamControlUrl}");
             Console.WriteLine("Running until stopped (Ctrl+C).");

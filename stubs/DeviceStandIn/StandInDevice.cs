@@ -1,4 +1,4 @@
-// Device stand-in: answers discovery (UDP), control calls (JSON over HTTP) and the sample stream (HTTP) on 127.0.0.1.
+// Device stand-in: answers discovery (UDP), control calls (JSON over HTTP) and the sample stream (HTTP) on a loopback address.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,7 +15,8 @@ using Newtonsoft.Json.Linq;
 namespace DeviceStandIn
 {
     /// <summary>
-    /// Port 0 takes a free port; the bound ports are readable after construction.
+    /// Port 0 takes a free port; the bound ports are readable after construction. Each address
+    /// (127.0.0.1 unless given) is a device of its own, with a serial number made from the address.
     /// </summary>
     public sealed class StandInDevice : IDisposable
     {
@@ -23,7 +24,8 @@ namespace DeviceStandIn
         private const double SineAmplitude = 1_000_000; // 1 µm in pm
         private const double NoiseAmplitude = 2_000;
 
-        private readonly DeviceState _state = new DeviceState();
+        private readonly string _address;
+        private readonly DeviceState _state;
         private readonly TcpListener _http;
         private readonly UdpClient _discovery;
 
@@ -31,15 +33,19 @@ namespace DeviceStandIn
 
         public int DiscoveryPort => ((IPEndPoint)_discovery.Client.LocalEndPoint).Port;
 
-        public string JsonControlUrl => $"http://127.0.0.1:{HttpPort}/control";
+        public string JsonControlUrl => $"http://{_address}:{HttpPort}/control";
 
-        public string StreamControlUrl => $"http://127.0.0.1:{HttpPort}/stream";
+        public string StreamControlUrl => $"http://{_address}:{HttpPort}/stream";
 
-        public StandInDevice(int httpPort, int discoveryPort)
+        public StandInDevice(int httpPort, int discoveryPort, string address = "127.0.0.1")
         {
-            _http = new TcpListener(IPAddress.Loopback, httpPort);
+            var ip = IPAddress.Parse(address);
+            var bytes = ip.GetAddressBytes();
+            _address = address;
+            _state = new DeviceState($"SI{bytes[1] << 16 | bytes[2] << 8 | bytes[3]:D6}");
+            _http = new TcpListener(ip, httpPort);
             _http.Start();
-            _discovery = new UdpClient(new IPEndPoint(IPAddress.Loopback, discoveryPort));
+            _discovery = new UdpClient(new IPEndPoint(ip, discoveryPort));
         }
 
         public void Start()
@@ -62,7 +68,7 @@ namespace DeviceStandIn
                 try
                 {
                     _discovery.Receive(ref sender);
-                    var answer = new IdsDiscoveryResult("127.0.0.1", "Stand-in", _state.FriendlyName, _state.SerialNumber, JsonControlUrl, StreamControlUrl, null, false);
+                    var answer = new IdsDiscoveryResult(_address, "Stand-in", _state.FriendlyName, _state.SerialNumber, JsonControlUrl, StreamControlUrl, null, false);
                     var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer));
                     _discovery.Send(bytes, bytes.Length, sender);
                 }
