@@ -52,12 +52,13 @@ namespace IDS.Tests
         }
 
         [Fact]
-        public void AcotOfOneIsAQuarterPi()
+        public void CotAndAcotAreWholeTermsInAnExpression()
         {
-            var formula = new Formula { Value = "acot(1)" };
-            FormulaCompiler.Compile(new[] { formula.Value }).Apply(new[] { formula });
+            var formulas = new[] { "acot(1)", "2/cot(pi/3)" }.Select(x => new Formula { Value = x }).ToList();
+            FormulaCompiler.Compile(formulas.Select(x => x.Value)).Apply(formulas);
 
-            Assert.Equal(Math.PI / 4, Run(formula, 0)[0], 12);
+            Assert.Equal(Math.PI / 4, Run(formulas[0], 0)[0], 12);
+            Assert.Equal(2 * Math.Tan(Math.PI / 3), Run(formulas[1], 0)[0], 12);
         }
     }
 }

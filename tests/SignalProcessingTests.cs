@@ -110,6 +110,12 @@ namespace IDS.Tests
             FFTSupport.CalcForExport(samples, samples.Length, Fs, 1, 1, ref x, ref y);
             peak = Array.IndexOf(y, y.Max());
             Assert.InRange(x[peak], 1000 - Fs / 2.0 / x.Length, 1000 + Fs / 2.0 / x.Length);
+
+            // Nothing recorded yet: a PSD of no samples still returns.
+            x = y = null;
+            var export = new Thread(() => FFTSupport.CalcForExport(samples, 0, Fs, 1, 1, ref x, ref y)) { IsBackground = true };
+            export.Start();
+            Assert.True(export.Join(10000));
         }
 
         [Theory]

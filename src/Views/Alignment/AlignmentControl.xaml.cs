@@ -63,7 +63,18 @@ namespace IDS.Views.Alignment
         public AlignmentControl()
         {
             InitializeComponent();
-            _timer.Tick += async (sender, args) => await TimerTick();
+            _timer.Tick += async (sender, args) =>
+            {
+                // A failed poll is dropped; the next tick polls again.
+                try
+                {
+                    await TimerTick();
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex);
+                }
+            };
         }
 
         /// <summary>
@@ -277,19 +288,31 @@ namespace IDS.Views.Alignment
                     {
                         action.Title = "Changing Axis Mode ...";
 
-                        // Waits for a running poll to finish, then keeps polls out while the
-                        // device goes idle, changes and returns to alignment.
-                        await _inTimer.WaitAsync(_cts.Token);
                         try
                         {
-                            await _socket.GotoIdleModeAsync(_cts.Token);
-                            await _socket.SetPassModeAsync(passMode, _cts.Token);
+                            // Waits for a running poll to finish, then keeps polls out while the
+                            // device goes idle, changes and returns to alignment.
+                            await _inTimer.WaitAsync(_cts.Token);
+                            try
+                            {
+                                await _socket.GotoIdleModeAsync(_cts.Token);
+                                await _socket.SetPassModeAsync(passMode, _cts.Token);
 
-                            await GotoAlignmentRunning(_cts.Token);
+                                await GotoAlignmentRunning(_cts.Token);
+                            }
+                            finally
+                            {
+                                _inTimer.Release();
+                            }
                         }
-                        finally
+                        catch (OperationCanceledException)
                         {
-                            _inTimer.Release();
+                            // Leaving the page cancelled the change.
+                        }
+                        catch (Exception ex)
+                        {
+                            // A failed change is dropped; the poll shows what the device has.
+                            Debug.WriteLine(ex);
                         }
                     }
                     break;
@@ -305,17 +328,27 @@ namespace IDS.Views.Alignment
                     {
                         action.Title = "Changing Master Axis ...";
 
-                        await _inTimer.WaitAsync(_cts.Token);
                         try
                         {
-                            await _socket.GotoIdleModeAsync(_cts.Token);
-                            await _socket.SetMasterAxisAsync(masterAxis, _cts.Token);
+                            await _inTimer.WaitAsync(_cts.Token);
+                            try
+                            {
+                                await _socket.GotoIdleModeAsync(_cts.Token);
+                                await _socket.SetMasterAxisAsync(masterAxis, _cts.Token);
 
-                            await GotoAlignmentRunning(_cts.Token);
+                                await GotoAlignmentRunning(_cts.Token);
+                            }
+                            finally
+                            {
+                                _inTimer.Release();
+                            }
                         }
-                        finally
+                        catch (OperationCanceledException)
                         {
-                            _inTimer.Release();
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.WriteLine(ex);
                         }
                     }
                     break;
@@ -351,35 +384,46 @@ namespace IDS.Views.Alignment
             
             using (var action = CancellableBusyIndicator.Show())
             {
-                if (IsPilotLaserEnabled)
+                try
                 {
-                    action.Title = "Disabling Pilot Laser ...";
-                    await _inTimer.WaitAsync(_cts.Token);
-                    try
+                    if (IsPilotLaserEnabled)
                     {
-                        await _socket.SetPilotLaserEnabledAsync(false, _cts.Token);
+                        action.Title = "Disabling Pilot Laser ...";
+                        await _inTimer.WaitAsync(_cts.Token);
+                        try
+                        {
+                            await _socket.SetPilotLaserEnabledAsync(false, _cts.Token);
+                            // Read back inside the semaphore, so the box shows what the device applied.
+                            IsPilotLaserEnabled = await _socket.GetPilotLaserEnabledAsync(_cts.Token);
+                        }
+                        finally
+                        {
+                            _inTimer.Release();
+                        }
                     }
-                    finally
+                    else
                     {
-                        _inTimer.Release();
+                        action.Title = "Enabling Pilot Laser ...";
+                        await _inTimer.WaitAsync(_cts.Token);
+                        try
+                        {
+                            await _socket.SetPilotLaserEnabledAsync(true, _cts.Token);
+                            // Read back inside the semaphore, so the box shows what the device applied.
+                            IsPilotLaserEnabled = await _socket.GetPilotLaserEnabledAsync(_cts.Token);
+                        }
+                        finally
+                        {
+                            _inTimer.Release();
+                        }
                     }
                 }
-                else
+                catch (OperationCanceledException)
                 {
-                    action.Title = "Enabling Pilot Laser ...";
-                    await _inTimer.WaitAsync(_cts.Token);
-                    try
-                    {
-                        await _socket.SetPilotLaserEnabledAsync(true, _cts.Token);
-                    }
-                    finally
-                    {
-                        _inTimer.Release();
-                    }
                 }
-
-                // Reads the state back from the device, so the box shows what the device applied.
-                IsPilotLaserEnabled = await _socket.GetPilotLaserEnabledAsync(_cts.Token);
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex);
+                }
             }
         }
 
@@ -392,35 +436,46 @@ namespace IDS.Views.Alignment
             
             using (var action = CancellableBusyIndicator.Show())
             {
-                if (IsEcuEnabled)
+                try
                 {
-                    action.Title = "Disabling ECU ...";
-                    await _inTimer.WaitAsync(_cts.Token);
-                    try
+                    if (IsEcuEnabled)
                     {
-                        await _socket.SetEcuEnabledAsync(false, _cts.Token);
+                        action.Title = "Disabling ECU ...";
+                        await _inTimer.WaitAsync(_cts.Token);
+                        try
+                        {
+                            await _socket.SetEcuEnabledAsync(false, _cts.Token);
+                            // Read back inside the semaphore, so the box shows what the device applied.
+                            IsEcuEnabled = await _socket.GetEcuEnabledAsync(_cts.Token);
+                        }
+                        finally
+                        {
+                            _inTimer.Release();
+                        }
                     }
-                    finally
+                    else
                     {
-                        _inTimer.Release();
+                        action.Title = "Enabling ECU ...";
+                        await _inTimer.WaitAsync(_cts.Token);
+                        try
+                        {
+                            await _socket.SetEcuEnabledAsync(true, _cts.Token);
+                            // Read back inside the semaphore, so the box shows what the device applied.
+                            IsEcuEnabled = await _socket.GetEcuEnabledAsync(_cts.Token);
+                        }
+                        finally
+                        {
+                            _inTimer.Release();
+                        }
                     }
                 }
-                else
+                catch (OperationCanceledException)
                 {
-                    action.Title = "Enabling ECU ...";
-                    await _inTimer.WaitAsync(_cts.Token);
-                    try
-                    {
-                        await _socket.SetEcuEnabledAsync(true, _cts.Token);
-                    }
-                    finally
-                    {
-                        _inTimer.Release();
-                    }
                 }
-
-                // Reads the state back from the device, so the box shows what the device applied.
-                IsEcuEnabled = await _socket.GetEcuEnabledAsync(_cts.Token);
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex);
+                }
             }
         }
     }

@@ -76,18 +76,23 @@ namespace IDS.Views.Discovery
 							switch (e.PropertyName)
 							{
 								case nameof(IdsDevice.CustomName):
+									// The running discovery's token is used, so a rename is cancelled
+									// when discovery stops; with none running (after coming back from the
+									// next page) it is sent uncancelled. Failures are dropped
+									// without notice, and the client is closed either way.
+									var ct = _cts?.Token ?? CancellationToken.None;
+									var socket = new IdsClient(device2.Device.JsonControlUrl);
 									try
 									{
-										var socket = new IdsClient(device2.Device.JsonControlUrl);
-										// The token of the discovery run that added the device is
-										// used, so a rename is cancelled when that discovery
-										// stops; failures are dropped without notice.
-										await socket.ConnectAsync(_cts.Token);
-										await socket.SetDeviceName(device2.CustomName, _cts.Token);
-										socket.Disconnect();
+										await socket.ConnectAsync(ct);
+										await socket.SetDeviceName(device2.CustomName, ct);
 									}
 									catch
 									{
+									}
+									finally
+									{
+										socket.Disconnect();
 									}
 									break;
 							}

@@ -88,12 +88,13 @@ namespace IDS.Views.Operation
                     // Handle the mouse event by zooming in / out, depending on the mouse wheel delta.
                     var zoomFactor = -0.1 * e.Delta / WheelStep;
 
-                    var bounds = axis.GetBoundsRelativeTo(axis);
+                    // In the mouse point's frame, as for the hit test above.
+                    var bounds = axis.GetBoundsRelativeTo(ModifierSurface);
                     var width = axis.IsHorizontalAxis ? bounds.Width : bounds.Height;
                     // Fraction of the axis lying before the cursor. Vertical axes are measured
                     // from the bottom, so the point under the mouse stays fixed. For example at 30
                     // % along, 0.03 is taken from the low end and 0.07 from the high end.
-                    var fLeft = ((axis.IsHorizontalAxis ? e.MousePoint.X : width - e.MousePoint.Y) / width);
+                    var fLeft = ((axis.IsHorizontalAxis ? e.MousePoint.X - bounds.Left : bounds.Bottom - e.MousePoint.Y) / width);
 
                     axis.ZoomBy(fLeft * zoomFactor, (1 - fLeft) * zoomFactor);
                 }

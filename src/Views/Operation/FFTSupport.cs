@@ -124,12 +124,13 @@ namespace IDS.Views.Operation
 					// segment distance of 1000.
 					var vecN = PSD_OVERLAP * (psdSize - 1) + 1;
 					psdSampleDistance = (int) (job.InputLength / vecN);
-					if (psdSampleDistance > 0)
+					if (psdSampleDistance > 0 || psdSize == 1)
 					{
 						break;
 					}
 					// Too few samples for this segment count, so halve it until each segment holds
-					// at least one sample; a count of 1 always gives a vecN of 1.
+					// at least one sample; a count of 1 gives a vecN of 1 and ends the loop, even
+					// with no samples.
 					psdSize >>= 1;
 				}
 			}

@@ -95,7 +95,8 @@ namespace IDS.Views.Operation
             // Command Bindings
             CommandBindings.Add(new CommandBinding(ControlCommands.AddChartCommand, AddChartCommandAction));
             CommandBindings.Add(new CommandBinding(ControlCommands.RemoveChartCommand, RemoveChartCommandAction));
-            CommandBindings.Add(new CommandBinding(ControlCommands.AddSeriesCommand, AddSeriesCommandAction));
+            // A chart has a colour and a Y axis for three series at most.
+            CommandBindings.Add(new CommandBinding(ControlCommands.AddSeriesCommand, AddSeriesCommandAction, (s, e) => e.CanExecute = e.Parameter is ChartPair chart && chart.Series.Count < ChartSeries.Colors.Length));
             CommandBindings.Add(new CommandBinding(ControlCommands.RemoveSeriesCommand, RemoveSeriesCommandAction));
             CommandBindings.Add(new CommandBinding(ControlCommands.ResetChartCommand, ResetChartCommandAction));
             CommandBindings.Add(new CommandBinding(ControlCommands.InvalidateChartsCommand, InvalidateChartsCommandAction));
@@ -169,24 +170,35 @@ namespace IDS.Views.Operation
             // Init
             _socket = new IdsClient(activeDevice.Device.JsonControlUrl);
 
-            // Check for initialization dialog
-            var activatedFeatures = await _socket.GetActivatedFeaturesAsync(_cts.Token);
-            App.ViewModel.IsFeatureMath = activatedFeatures.Contains("WAVE Feature Math");
-            App.ViewModel.IsFeatureVibro = activatedFeatures.Contains("WAVE Feature Vibro");
-            // -1 means the device does not offer a choice, and no init mode is sent.
-            var initMode = activatedFeatures.Contains("Quick Init") ? await App.ContentMessageDialog.ShowAsync(new TextBlock {Text = "Which type of initialization do you want to use?"}, "Initialization Mode", Brushes.LightGray, _ => Task.FromResult(true), new string[] {"High Accuracy", "Quick"}) : -1;
-            using (var busy = CancellableBusyIndicator.Show(null))
+            try
             {
-                busy.Title = "Starting Measurement ...";
-                await _socket.ConnectAsync(_cts.Token);
-                await _socket.GotoIdleModeAsync(_cts.Token);
-                if (initMode >= 0)
-                    await _socket.SetInitModeAsync(initMode, _cts.Token);
-                await _socket.StartMeasurementAsync(_cts.Token);
-                // This polls until the device has left the starting state.
-                while (await _socket.GetCurrentModeAsync(_cts.Token) == IdsMode.MeasurementStarting)
+                // Check for initialization dialog
+                var activatedFeatures = await _socket.GetActivatedFeaturesAsync(_cts.Token);
+                App.ViewModel.IsFeatureMath = activatedFeatures.Contains("WAVE Feature Math");
+                App.ViewModel.IsFeatureVibro = activatedFeatures.Contains("WAVE Feature Vibro");
+                // -1 means the device does not offer a choice, and no init mode is sent.
+                var initMode = activatedFeatures.Contains("Quick Init") ? await App.ContentMessageDialog.ShowAsync(new TextBlock {Text = "Which type of initialization do you want to use?"}, "Initialization Mode", Brushes.LightGray, _ => Task.FromResult(true), new string[] {"High Accuracy", "Quick"}) : -1;
+                using (var busy = CancellableBusyIndicator.Show(null))
                 {
+                    busy.Title = "Starting Measurement ...";
+                    await _socket.ConnectAsync(_cts.Token);
+                    await _socket.GotoIdleModeAsync(_cts.Token);
+                    if (initMode >= 0)
+                        await _socket.SetInitModeAsync(initMode, _cts.Token);
+                    await _socket.StartMeasurementAsync(_cts.Token);
+                    // This polls until the device has left the starting state.
+                    while (await _socket.GetCurrentModeAsync(_cts.Token) == IdsMode.MeasurementStarting)
+                    {
+                    }
                 }
+            }
+            catch (Exception)
+            {
+                // As for the stream's connect below: a failed start goes back, unless leaving the
+                // page cancelled it and has already gone back.
+                if (!_cts.Token.IsCancellationRequested)
+                    NavigateBack();
+                return;
             }
 
             // Attach to Server
@@ -272,7 +284,7 @@ namespace IDS.Views.Operation
                     // A read of 0 bytes means the stream has ended, and that ends the thread.
                     var bytesRead = _ids.Read(_httpBuffer, bufferS, _httpBuffer.Length - bufferS);
                     if (bytesRead == 0)
-                        throw new EndOfStreamException();
+                        break;
                     bufferS += bytesRead;
 
                     var isPaused = UIThreadData.IsPaused;
@@ -391,7 +403,8 @@ namespace IDS.Views.Operation
             }
 
             // The thread must have ended before the stream and socket it uses are disposed.
-            _networkThread.Join();
+            // It does not exist yet when the stream's connect failed or was left.
+            _networkThread?.Join();
             _networkThread = null;
 
             _ids?.Dispose();
@@ -590,15 +603,20 @@ namespace IDS.Views.Operation
 
                 var selectedRangeMicrosecondsMin = UIThreadData.SelectedRangeMicrosecondsMin;
                 var selectedRangeMicrosecondsMax = UIThreadData.SelectedRangeMicrosecondsMax;
-                var minPoints = Math.Min(ViewModel.AllSeries[0].Data.Lod0.Count, (int) (-selectedRangeMicrosecondsMin / activeDevice.SamplingInterval));
-                var maxPoints = Math.Min(ViewModel.AllSeries[0].Data.Lod0.Count, (int) (-selectedRangeMicrosecondsMax / activeDevice.SamplingInterval));
-                var cnt = minPoints - maxPoints;
-                foreach (var serie in ViewModel.AllSeries)
+                int maxPoints, cnt;
+                // Under the global lock, as the network thread moves Start and Count meanwhile.
+                using (ChannelBuffer.GlobalLock())
                 {
-                    var lod0 = serie.Data.Lod0;
-                    // Each series is copied oldest first into FFTInput, starting at the
-                    // selection's left edge.
-                    Array.Copy(lod0.Buffer, lod0.Start + lod0.Count - minPoints, serie.FFTInput, 0, cnt);
+                    var minPoints = Math.Min(ViewModel.AllSeries[0].Data.Lod0.Count, (int) (-selectedRangeMicrosecondsMin / activeDevice.SamplingInterval));
+                    maxPoints = Math.Min(ViewModel.AllSeries[0].Data.Lod0.Count, (int) (-selectedRangeMicrosecondsMax / activeDevice.SamplingInterval));
+                    cnt = minPoints - maxPoints;
+                    foreach (var serie in ViewModel.AllSeries)
+                    {
+                        var lod0 = serie.Data.Lod0;
+                        // Each series is copied oldest first into FFTInput, starting at the
+                        // selection's left edge.
+                        Array.Copy(lod0.Buffer, lod0.Start + lod0.Count - minPoints, serie.FFTInput, 0, cnt);
+                    }
                 }
 
                 if (chartConfig.IsTimeChart)

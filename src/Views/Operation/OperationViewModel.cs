@@ -228,6 +228,11 @@ namespace IDS.Views.Operation
                 {
                     // Ignored
                 }
+                catch (Exception ex)
+                {
+                    // A failed poll is dropped; the next one follows a second later.
+                    System.Diagnostics.Debug.WriteLine(ex);
+                }
             }
         }
 

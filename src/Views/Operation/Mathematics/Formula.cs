@@ -154,6 +154,7 @@ namespace IDS.Views.Operation.Mathematics
 				AddMethod("rad", $"x*{GetMathIdentifier("PI")}/180");
 				AddMethod("deg", $"x*180/{GetMathIdentifier("PI")}");
 				AddMethod("acot", $"{GetMathIdentifier("PI")}/2-{GetMathIdentifier("Atan")}(x)");
+				AddMethod("cot", $"1/{GetMathIdentifier("Tan")}(x)");
 			}
 
 			sb.Append("public void ").Append(nameof(IFormulaExecutor.Execute)).AppendLine("(int functionIndex, long[] x, long[] y, long[] z, long[] t, double[] destinationArray, int length, double offset)");
@@ -255,13 +256,13 @@ namespace IDS.Views.Operation.Mathematics
 								sb.Append(GetMathIdentifier(nameof(Math.Tan)));
 								break;
 							case "cot":
-								// cot has no Math method, so it becomes 1d/Math.Tan(...); the "("
-								// added below opens the tangent's argument list.
-								sb.Append("1d/").Append(GetMathIdentifier(nameof(Math.Tan)));
+								// cot has no Math method, so it calls the helper method emitted at
+								// the top of the generated class, which divides as a whole term.
+								sb.Append("cot");
 								break;
 							case "rad":
-								// rad, deg and acot are the helper methods emitted at the top of the
-								// generated class.
+								// rad, deg, acot and cot are the helper methods emitted at the top of
+								// the generated class.
 								sb.Append("rad");
 								break;
 							case "log":
