@@ -354,9 +354,9 @@ namespace IDS.Views.Alignment
                     break;
 
                 case nameof(IdsDevice.SamplingInterval):
-                    // SamplingInterval × 5,000,000 µs is the largest allowed history; e.g.
+                    // SamplingInterval × MaxHistorySamples µs is the largest allowed history; e.g.
                     // interval 2 gives 10,000,000 µs = 10 s.
-                    var currentRate = Albeno.Tools.MicrosecondsToTimeSpan((long)(App.ViewModel.ActiveDevice.SamplingInterval) * 5_000_000);
+                    var currentRate = Albeno.Tools.MicrosecondsToTimeSpan((long) App.ViewModel.ActiveDevice.SamplingInterval * App.MaxHistorySamples);
                     foreach (FrameworkElement item in cbHistory.Items)
                     {
                         // Each history item's Tag holds its TimeSpan; items longer than the limit

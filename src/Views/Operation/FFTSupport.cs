@@ -81,10 +81,10 @@ namespace IDS.Views.Operation
 					_queue.Take(); //eat the null if it did not already read it after the last job
 				}
 			}) {IsBackground = true}.Start();
-			FFTs = new FFTList(5 * 1000 * 1000);
+			FFTs = new FFTList(App.MaxHistorySamples);
 			// Half of the largest FFT length, matching the one-sided spectrum size.
 			_psdAccu = new double[FFTs.Max(x => x.Item1) >> 1];
-			_windows = Enumerable.Range(0, 3).Select(_ => new double[5 * 1000 * 1000]).ToArray();
+			_windows = Enumerable.Range(0, 3).Select(_ => new double[App.MaxHistorySamples]).ToArray();
 			_windowSampleCounts = new int[3];
 		}
 

@@ -211,9 +211,9 @@ namespace IDS.Views.Operation
 
             // Add Block Values
             ViewModel.Formulas.Clear();
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < activeDevice.Axes.Length; i++)
                 if (activeDevice.Axes[i].IsChecked)
-                    ViewModel.Formulas.Add(new Formula {Value = ((char) (0x78 + i)).ToString(), Name = activeDevice.Axes[i].CustomName, IsReadOnly = true});
+                    ViewModel.Formulas.Add(new Formula {Value = ((char) ('x' + i)).ToString(), Name = activeDevice.Axes[i].CustomName, IsReadOnly = true});
             FormulaCompiler.Compile(ViewModel.Formulas.Select(x => x.Value)).Apply(ViewModel.Formulas);
 
             var channels = activeDevice.Axes.Where(x => x.IsChecked).Select(x => x.ChannelType).ToList();
@@ -238,7 +238,7 @@ namespace IDS.Views.Operation
             App.ViewModel.SelectedTimeRange = new TimeSpanRange(TimeSpan.Zero, TimeSpan.Zero);
 
             // Create Charts
-            for (var i = 0; i < 3; i++)
+            for (var i = 0; i < activeDevice.Axes.Length; i++)
             {
                 if (activeDevice.Axes[i].IsChecked)
                 {
