@@ -91,7 +91,7 @@ namespace IDS.Views.Operation
 
 		public void AxisSetupChanged()
 		{
-			var chartPair = ((ChartPair) DataContext);
+			var chartPair = (ChartPair) DataContext;
 			var visibleSeries = chartPair?.Series.Count ?? 0;
 			for (var seriesNr = 0; seriesNr < sciChart.RenderableSeries.Count; seriesNr++)
 			{

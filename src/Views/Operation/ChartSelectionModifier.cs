@@ -23,7 +23,7 @@ namespace IDS.Views.Operation
 
 		private double GetMouseAt(TimeSpan e)
 		{
-			return (double) XAxis.GetCoordinate(e);
+			return XAxis.GetCoordinate(e);
 		}
 
 		public override void OnModifierMouseDown(ModifierMouseArgs e)

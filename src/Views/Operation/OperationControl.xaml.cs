@@ -593,7 +593,7 @@ namespace IDS.Views.Operation
                 var activeDevice = App.ViewModel.ActiveDevice;
 
                 // Write column header information
-                var frequency = (int) (1_000_000 / activeDevice.SamplingInterval);
+                var frequency = 1_000_000 / activeDevice.SamplingInterval;
                 writer.WriteLine($"Frequency [kHz];{frequency / 1000.0f}");
                 writer.WriteLine($"Start of Measurement;{DateTime.Now:F}");
 
