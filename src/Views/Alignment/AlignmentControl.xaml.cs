@@ -118,9 +118,9 @@ namespace IDS.Views.Alignment
                         {
                             ct.ThrowIfCancellationRequested();
                             
-                            var (e0, e1, c, cOff, cCal) = await _socket.GetContrastInPermilleAsync(i, ct);
-                            Device.Axes[i].ErrorText = e0;
-                            Device.Axes[i].ErrorRecommendationText = e1;
+                            var (error, recommendation, c, cOff, cCal) = await _socket.GetContrastInPermilleAsync(i, ct);
+                            Device.Axes[i].ErrorText = error;
+                            Device.Axes[i].ErrorRecommendationText = recommendation;
                             Device.Axes[i].Contrast = c;
                             Device.Axes[i].ContrastOffset = cOff;
                             // Shows "cCal - c ‰" when the two values differ, else just "c ‰"; e.g.

@@ -69,9 +69,9 @@ namespace IDS.Views.Discovery
 					// add duplicates.
 					if (!App.ViewModel.Devices.Any(x => x.Device.Address == device.Address))
 					{
-						var device2 = new IdsDevice(device) { SamplingInterval = 1 };
-						device2.LoadUserData();
-						device2.PropertyChanged += async (s, e) =>
+						var idsDevice = new IdsDevice(device) { SamplingInterval = 1 };
+						idsDevice.LoadUserData();
+						idsDevice.PropertyChanged += async (s, e) =>
 						{
 							switch (e.PropertyName)
 							{
@@ -81,11 +81,11 @@ namespace IDS.Views.Discovery
 									// next page) it is sent uncancelled. Failures are dropped
 									// without notice, and the client is closed either way.
 									var ct = _cts?.Token ?? CancellationToken.None;
-									var socket = new IdsClient(device2.Device.JsonControlUrl);
+									var socket = new IdsClient(idsDevice.Device.JsonControlUrl);
 									try
 									{
 										await socket.ConnectAsync(ct);
-										await socket.SetDeviceName(device2.CustomName, ct);
+										await socket.SetDeviceName(idsDevice.CustomName, ct);
 									}
 									catch
 									{
@@ -97,7 +97,7 @@ namespace IDS.Views.Discovery
 									break;
 							}
 						};
-						foreach (var ai in device2.Axes)
+						foreach (var ai in idsDevice.Axes)
 						{
 							ai.PropertyChanged += (s, e) =>
 							{
@@ -105,17 +105,17 @@ namespace IDS.Views.Discovery
 								{
 									case nameof(IdsDevice.AxisInfo.IsChecked):
 										var sel = App.ViewModel.Devices.Count(x => x.IsSelected);
-										foreach (var dev2 in App.ViewModel.Devices)
-											dev2.IsEnabled = sel < 1 || dev2.IsSelected;
+										foreach (var dev in App.ViewModel.Devices)
+											dev.IsEnabled = sel < 1 || dev.IsSelected;
 										btnNext.IsEnabled = sel > 0;
 										break;
 									case nameof(IdsDevice.AxisInfo.CustomName):
-										device2.StoreUserData();
+										idsDevice.StoreUserData();
 										break;
 								}
 							};
 						}
-						App.ViewModel.Devices.Add(device2);
+						App.ViewModel.Devices.Add(idsDevice);
 					}
 				}
 			}

@@ -180,16 +180,16 @@ namespace IDS.Views.Operation
 			where T1 : IComparable
 			where T2 : IComparable
 		{
-			var freqSeries = new XyDataSeries<T1, T2>[sciChart.YAxes.Count];
-			for (var i = 0; i < freqSeries.Length; i++)
+			var dataSeries = new XyDataSeries<T1, T2>[sciChart.YAxes.Count];
+			for (var i = 0; i < dataSeries.Length; i++)
 			{
 				sciChart.RenderableSeries.Add(new FastLineRenderableSeries
 				{
 					XAxisId = sciChart.XAxis.Id,
-					DataSeries = freqSeries[i] = new XyDataSeries<T1, T2>()
+					DataSeries = dataSeries[i] = new XyDataSeries<T1, T2>()
 				});
 			}
-			return freqSeries;
+			return dataSeries;
 		}
 
 		private static LogarithmicNumericAxis CloneLogarithmicAxisFromLinearAxis(NumericAxis numericAxis)

@@ -21,9 +21,9 @@ namespace IDS.Views.Operation
 			return (TimeSpan) XAxis.GetDataValue(e.MousePoint.X);
 		}
 
-		private double GetMouseAt(TimeSpan e)
+		private double GetMouseAt(TimeSpan time)
 		{
-			return XAxis.GetCoordinate(e);
+			return XAxis.GetCoordinate(time);
 		}
 
 		public override void OnModifierMouseDown(ModifierMouseArgs e)

@@ -140,7 +140,7 @@ namespace IDS.Views.Operation
         }
         
         //------------------------------------------------------------------------------------------------------------------
-        public async void BeginPollSignalQualitiesAsync(IdsClient _socket, CancellationToken ct)
+        public async void BeginPollSignalQualitiesAsync(IdsClient socket, CancellationToken ct)
         {
             while (!ct.IsCancellationRequested)
             {
@@ -155,8 +155,8 @@ namespace IDS.Views.Operation
                     var deviceErrors = new (int Quality, ChartSeries.DeviceError Error)[3];
                     for (int i = 0; i < deviceErrors.Length; i++)
                     {
-                        var quality = await _socket.GetSignalQualityAsync(i, ct);
-                        var error = await _socket.GetAxisError(i, ct);
+                        var quality = await socket.GetSignalQualityAsync(i, ct);
+                        var error = await socket.GetAxisError(i, ct);
 
                         // The error entry is null when the device reports neither an error nor a
                         // recommendation, so clean axes add nothing to a series' list.
